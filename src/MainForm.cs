@@ -29,7 +29,7 @@ namespace BotamiOverlay {
     /// Borderless form whose whole client area is the WebView2, so moving and edge resizing are
     /// started by the page through "drag" and "resize" messages rather than by a window frame.
     /// </summary>
-    public class MainForm : Form {
+    public partial class MainForm : Form {
         const string UiHost = "botami.overlay";
         const string WebView2Download = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
         /// <summary>
