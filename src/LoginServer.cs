@@ -35,11 +35,7 @@ namespace BotamiOverlay
                 // must come back unchanged, so a local page cannot plant its own
                 // session token just by hitting the callback URL.
                 string state = NewState();
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = baseUrl + "/app/connect?port=" + port + "&state=" + state,
-                    UseShellExecute = true
-                });
+                Shell.Open(baseUrl + "/app/connect?port=" + port + "&state=" + state);
 
                 using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel))
                 {

@@ -818,7 +818,7 @@ namespace BotamiOverlay {
                 return;
             }
             try {
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                Shell.Open(url);
             } catch (Exception) {
                 // no usable browser
             }
