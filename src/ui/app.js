@@ -4,7 +4,7 @@
   var $ = function (id) { return document.getElementById(id); };
   var state = { settings: {}, baseUrl: '', mode: 'full', timers: [], alerted: {} };
   var pending = {}, nextId = 0, refreshTimer = null, lastMiniSize = '';
-  var alertSound = new Audio('alert.wav');
+  var alertSound = $('alert-sound');
 
   function post(message) { window.chrome.webview.postMessage(JSON.stringify(message)); }
 
