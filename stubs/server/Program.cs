@@ -79,6 +79,15 @@ namespace BotamiServer {
                 response.StatusCode = 404;
                 return;
             }
+            // The updater asks before any sign-in and sends no token.
+            if (path == "/api/app/update") {
+                if (releaseVersion == null) {
+                    response.StatusCode = 204;
+                    return;
+                }
+                WriteJson(response, new { version = releaseVersion, setup = "/app/download/" + Path.GetFileName(releaseFile), sha256 = releaseSha256 });
+                return;
+            }
             string auth = request.Headers["Authorization"] ?? "";
             string bearer = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : null;
             lock (Tokens) {
@@ -108,12 +117,6 @@ namespace BotamiServer {
                     actor = b["actor"],
                     loot = b["loot"]
                 }).OrderBy(t => t.nextAt));
-            } else if (path == "/api/app/update") {
-                if (releaseVersion == null) {
-                    response.StatusCode = 204;
-                    return;
-                }
-                WriteJson(response, new { version = releaseVersion, setup = "/app/download/" + Path.GetFileName(releaseFile), sha256 = releaseSha256 });
             } else {
                 response.StatusCode = 404;
             }
