@@ -1,12 +1,13 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Drawing;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -30,8 +31,16 @@ namespace BotamiOverlay.Tests {
         public static readonly string ReleaseMark = Path.Combine(Root, "setup-ran");
         public static readonly string BaseUrl;
         public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        /// <summary>
+        /// One UI thread for every form of the run: Mono's Windows Forms keeps the first UI
+        /// thread's synchronization context for all later ones, so a second UI thread gets no
+        /// await continuations.
+        /// </summary>
+        public static readonly Control Ui = StartUi();
 
         static Machine() {
+            // Each form keeps its own HttpClient open, and one process here runs many forms.
+            ServicePointManager.DefaultConnectionLimit = 100;
             Directory.CreateDirectory(Bin);
             Script("chromium", "echo \"$@\" > \"$0.args\"");
             Script("xdg-open", "echo \"$1\" >> \"$0.log\"; [ -n \"$BROWSER_IDLE\" ] || curl -sL \"$1\" > /dev/null");
@@ -55,6 +64,22 @@ namespace BotamiOverlay.Tests {
                 Assert.True(i < 100, "service stand-in did not start");
                 Thread.Sleep(100);
             }
+        }
+
+        static Control StartUi() {
+            Control control = null;
+            ManualResetEventSlim ready = new ManualResetEventSlim();
+            Thread thread = new Thread(() => {
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return control;
         }
 
         public static string NewFolder() {
@@ -88,6 +113,11 @@ namespace BotamiOverlay.Tests {
             }
         }
 
+        /// <summary>The addresses the fake xdg-open was given, oldest first.</summary>
+        public static string[] OpenedAddresses() {
+            return File.Exists(Opened) ? File.ReadAllLines(Opened) : new string[0];
+        }
+
         /// <summary>A token the service accepts, taken from its sign-in redirect.</summary>
         public static string NewToken() {
             HttpWebRequest request = WebRequest.CreateHttp(BaseUrl + "/app/connect?port=1&state=s");
@@ -96,6 +126,13 @@ namespace BotamiOverlay.Tests {
                 return Regex.Match(response.Headers["Location"], "token=(.+)$").Groups[1].Value;
             }
         }
+    }
+
+    /// <summary>The user32 stand-in the form uses, loaded once per process, so its state is shared.</summary>
+    static class User32 {
+        [DllImport("user32.dll")] public static extern int GetWindowLong(IntPtr hWnd, int index);
+        [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr hWnd, int id, uint modifiers, uint vk);
+        [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr hWnd, int id);
     }
 
     /// <summary>
@@ -107,9 +144,8 @@ namespace BotamiOverlay.Tests {
         public MainForm Form;
         public string Address;
         readonly BlockingCollection<Dictionary<string, object>> inbox = new BlockingCollection<Dictionary<string, object>>();
-        readonly Thread ui;
 
-        public Overlay(Action<AppSettings> seed = null, string data = null) {
+        public Overlay(Action<AppSettings> seed = null, string data = null, bool page = true) {
             string args = Path.Combine(Machine.Bin, "chromium.args");
             File.Delete(args);
             Data = data ?? Machine.NewFolder();
@@ -119,14 +155,12 @@ namespace BotamiOverlay.Tests {
                 seed(settings);
                 settings.Save();
             }
-            ui = new Thread(() => {
+            // Shown as Application.Run(new MainForm()) shows it, on the run's one UI thread.
+            Machine.Ui.BeginInvoke(new Action(() => {
                 Form = new MainForm();
-                Application.Run(Form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            if (!Wait(() => File.Exists(args) && File.ReadAllText(args).Contains("--app="))) return;
+                Form.Show();
+            }));
+            if (!page || !Wait(() => File.Exists(args) && File.ReadAllText(args).Contains("--app="))) return;
             Address = new Uri(Regex.Match(File.ReadAllText(args), "--app=(\\S+)").Groups[1].Value).GetLeftPart(UriPartial.Authority);
             new Thread(ReadEvents) { IsBackground = true }.Start();
         }
@@ -170,10 +204,13 @@ namespace BotamiOverlay.Tests {
         }
 
         public T OnUi<T>(Func<T> action) {
-            return (T)Form.Invoke(action);
+            return (T)Machine.Ui.Invoke(action);
         }
 
         public Rectangle Bounds { get { return OnUi(() => Form.Bounds); } }
+
+        /// <summary>Read on the UI thread, where every save runs, so never half-written.</summary>
+        public AppSettings Saved { get { return OnUi(AppSettings.Load); } }
 
         /// <summary>Hands WM_HOTKEY to the form's WndProc, as Windows would on the key press.</summary>
         public void Hotkey(int id) {
@@ -185,13 +222,13 @@ namespace BotamiOverlay.Tests {
             });
         }
 
-        public bool Closed { get { return !ui.IsAlive; } }
+        public bool Closed { get { return OnUi(() => Form.IsDisposed); } }
 
         public void Dispose() {
-            if (ui.IsAlive) {
-                try { Form.BeginInvoke(new Action(Form.Close)); } catch (InvalidOperationException) { }
-                ui.Join(10000);
-            }
+            OnUi(() => {
+                if (!Form.IsDisposed) Form.Close();
+                return 0;
+            });
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using Xunit;
 
 namespace BotamiOverlay.Tests {
