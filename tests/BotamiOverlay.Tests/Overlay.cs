@@ -136,7 +136,7 @@ namespace BotamiOverlay.Tests {
     }
 
     /// <summary>
-    /// MainForm started as Program starts it, on its own UI thread, with settings under a fresh
+    /// MainForm started as Program starts it, on the run's one UI thread, with settings under a fresh
     /// XDG_DATA_HOME; the test acts as its page over the WebView2 stand-in's loopback channel.
     /// </summary>
     sealed class Overlay : IDisposable {
