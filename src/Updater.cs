@@ -58,13 +58,14 @@ namespace BotamiOverlay {
             string folder = Path.Combine(AppSettings.Folder, "update");
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, Path.GetFileName(address.LocalPath));
+            byte[] setup;
             using (HttpClient http = NewClient(currentVersion)) {
-                File.WriteAllBytes(path, await http.GetByteArrayAsync(address));
+                setup = await http.GetByteArrayAsync(address);
             }
+            File.WriteAllBytes(path, setup);
             string actual;
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream file = File.OpenRead(path)) {
-                actual = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "");
+            using (SHA256 sha = SHA256.Create()) {
+                actual = BitConverter.ToString(sha.ComputeHash(setup)).Replace("-", "");
             }
             if (!string.Equals(actual, plan.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 File.Delete(path);
