@@ -59,8 +59,21 @@ namespace BotamiOverlay
                                 return null;
                             }
                             using (client)
+                            // Async reads ignore ReceiveTimeout, so closing the client ends a silent
+                            // connection after the same five seconds, or at once on cancel or timeout.
+                            using (var stalled = CancellationTokenSource.CreateLinkedTokenSource(timeout.Token))
+                            using (stalled.Token.Register(client.Close))
                             {
-                                string token = await HandleAsync(client, baseUrl, state).ConfigureAwait(false);
+                                stalled.CancelAfter(5000);
+                                string token;
+                                try
+                                {
+                                    token = await HandleAsync(client, baseUrl, state).ConfigureAwait(false);
+                                }
+                                catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException)
+                                {
+                                    continue; // a silent, closed or reset connection is noise too
+                                }
                                 if (token != null) return token;
                                 // Not a valid callback (probe / noise) — keep listening.
                             }

@@ -22,7 +22,10 @@ namespace BotamiOverlay.Tests {
                     overlay.Send(new { type = "login" });
                     Assert.True(Overlay.Wait(() => Machine.OpenedAddresses().Length == 2));
                     string port = Regex.Match(Machine.OpenedAddresses()[1], "port=(\\d+)").Groups[1].Value;
-                    Assert.Equal(404, Machine.Get("http://127.0.0.1:" + port + "/callback?state=wrong&token=t", null).Status);
+                    // A connection that sends nothing (a browser preconnect) must not hold up the next one.
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(port))) {
+                        Assert.Equal(404, Machine.Get("http://127.0.0.1:" + port + "/callback?state=wrong&token=t", null).Status);
+                    }
                     overlay.Send(new { type = "login-cancel" });
                     Assert.Equal(true, overlay.Next("login-ok", "login-fail")["cancelled"]);
                 } finally {
