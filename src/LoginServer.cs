@@ -7,8 +7,11 @@
  * once the caller cancels or ten minutes pass.
  */
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -70,7 +73,7 @@ namespace BotamiOverlay
                                 {
                                     token = await HandleAsync(client, baseUrl, state).ConfigureAwait(false);
                                 }
-                                catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException)
+                                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                                 {
                                     continue; // a silent, closed or reset connection is noise too
                                 }
@@ -92,7 +95,7 @@ namespace BotamiOverlay
         private static string NewState()
         {
             byte[] bytes = new byte[24];
-            using (System.Security.Cryptography.RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
                 rng.GetBytes(bytes);
             }
@@ -105,7 +108,7 @@ namespace BotamiOverlay
         {
             client.ReceiveTimeout = 5000;
             NetworkStream stream = client.GetStream();
-            var reader = new System.IO.StreamReader(stream, System.Text.Encoding.ASCII);
+            var reader = new StreamReader(stream, Encoding.ASCII);
             string requestLine = await reader.ReadLineAsync().ConfigureAwait(false) ?? "";
 
             // Drain the header block so the browser sees a clean response.
@@ -136,7 +139,7 @@ namespace BotamiOverlay
             string response = token != null
                 ? "HTTP/1.1 302 Found\r\nLocation: " + baseUrl + "/app/connected\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
                 : "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
-            byte[] resp = System.Text.Encoding.ASCII.GetBytes(response);
+            byte[] resp = Encoding.ASCII.GetBytes(response);
             await stream.WriteAsync(resp, 0, resp.Length).ConfigureAwait(false);
 
             return token;
