@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -19,6 +18,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
@@ -198,7 +198,7 @@ namespace BotamiOverlay {
         /// Creates the WebView2 environment with its user data under AppSettings.Folder and a flag
         /// that lets the page play audio without a prior user gesture.
         /// </summary>
-        async System.Threading.Tasks.Task InitWebAsync() {
+        async Task InitWebAsync() {
             try {
                 CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(
                     "--autoplay-policy=no-user-gesture-required");
@@ -353,13 +353,13 @@ namespace BotamiOverlay {
                     break;
                 case "mini-size":
                     // The page reports its measured content size in CSS pixels.
-                    object mw, mh, mr;
+                    object width, height, dpr;
                     // A report missing width or height is ignored; a missing dpr counts as 1.
-                    if (!msg.TryGetValue("width", out mw) || !msg.TryGetValue("height", out mh)) {
+                    if (!msg.TryGetValue("width", out width) || !msg.TryGetValue("height", out height)) {
                         break;
                     }
-                    double naturalDpr = msg.TryGetValue("dpr", out mr) ? Convert.ToDouble(mr) : 1d;
-                    SetMiniSize(Convert.ToDouble(mw), Convert.ToDouble(mh), naturalDpr);
+                    double naturalDpr = msg.TryGetValue("dpr", out dpr) ? Convert.ToDouble(dpr) : 1d;
+                    SetMiniSize(Convert.ToDouble(width), Convert.ToDouble(height), naturalDpr);
                     break;
                 case "setting":
                     ApplySetting(Str("key"), msg.TryGetValue("value", out object value) ? value : null);
@@ -409,7 +409,7 @@ namespace BotamiOverlay {
                 } catch (Exception) {
                     // Update checks are opportunistic and must never disturb the overlay.
                 }
-                await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(15));
+                await Task.Delay(TimeSpan.FromSeconds(15));
             }
         }
 
@@ -750,7 +750,7 @@ namespace BotamiOverlay {
         /// from the previous tick.
         /// </summary>
         void BeginResize(string edge) {
-            if (string.IsNullOrEmpty(edge) || edge.Length == 0) {
+            if (string.IsNullOrEmpty(edge)) {
                 return;
             }
             resizeEdge = edge;
