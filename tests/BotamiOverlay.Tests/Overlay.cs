@@ -227,6 +227,10 @@ namespace BotamiOverlay.Tests {
         public void Dispose() {
             OnUi(() => {
                 if (!Form.IsDisposed) Form.Close();
+                // Program's message loop ends with its form, so a debounced save still pending never
+                // fires there; here it would write into the next test's XDG_DATA_HOME.
+                ((System.Windows.Forms.Timer)typeof(MainForm).GetField("saveTimer", System.Reflection.BindingFlags.Instance
+                    | System.Reflection.BindingFlags.NonPublic).GetValue(Form)).Stop();
                 return 0;
             });
         }
